@@ -1,0 +1,21 @@
+using System;
+using System.Windows;
+
+namespace SqliteDbMigration {
+	public class App : Application {
+		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		public void InitializeComponent()
+		{
+			this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+		}
+
+		[System.STAThreadAttribute()]
+		[System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+		public static void Main() {
+			App app = new App();
+			app.InitializeComponent();
+			app.Run();
+		}
+	}
+}

@@ -65,43 +65,52 @@ namespace SqliteDbMigration
                     {
                         // Copying tables and indexes
                         command.CommandText = "SELECT type,tbl_name,sql FROM sqlite_master WHERE sql IS NOT NULL;";
-                        SQLiteDataReader reader = command.ExecuteReader();
-                        while (reader.Read())
+                        using (SQLiteDataReader reader = command.ExecuteReader())
                         {
-                            string type = reader.GetString(0);
-                            string tbl_name = reader.GetString(1);
-                            string sql = reader.GetString(2);
-
-                            if (!tbl_name.StartsWith("sqlite_")) // Skip sqlite internal tables
+                            while (reader.Read())
                             {
-                                if (type.Equals("table", StringComparison.InvariantCultureIgnoreCase)) // Tables are not just create but also copy from old
+                                string type = reader.GetString(0);
+                                string tbl_name = reader.GetString(1);
+                                string sql = reader.GetString(2);
+
+                                if (!tbl_name.StartsWith("sqlite_")) // Skip sqlite internal tables
                                 {
-                                        // Double quotes are doubled so the name stays a valid
-                                        // quoted identifier.
-                                        string quotedName = tbl_name.Replace("\"", "\"\"");
-                                        // A table already in the target with the same name is
-                                        // replaced, not appended to. Across a merge, the last
-                                        // source holding that name wins.
-                                        copyingStatements.AppendFormat("DROP TABLE IF EXISTS copy_to.\"{0}\";", quotedName);
-                                        copyingStatements.AppendLine();
+                                    if (type.Equals("table", StringComparison.InvariantCultureIgnoreCase)) // Tables are not just create but also copy from old
+                                    {
+                                            // Double quotes are doubled so the name stays a valid
+                                            // quoted identifier.
+                                            string quotedName = tbl_name.Replace("\"", "\"\"");
+                                            // A table already in the target with the same name is
+                                            // replaced, not appended to. Across a merge, the last
+                                            // source holding that name wins.
+                                            copyingStatements.AppendFormat("DROP TABLE IF EXISTS copy_to.\"{0}\";", quotedName);
+                                            copyingStatements.AppendLine();
+                                            copyingStatements.Append(QualifyName(sql));
+                                            copyingStatements.Append(';');
+                                            copyingStatements.AppendLine();
+
+                                            // SELECT * relies on both tables having the same column
+                                            // order, which holds because the target was just recreated
+                                            // from the same CREATE text.
+                                            copyingStatements.AppendFormat("INSERT INTO copy_to.\"{0}\" SELECT * FROM \"{0}\";",
+                                               quotedName);
+                                            copyingStatements.AppendLine();
+                                    }
+                                    else
+                                    {
+                                        // Indexes, views and triggers are recreated from their SQL
+                                        // only. A view already in the target with the same name is
+                                        // replaced, as tables are; indexes and triggers on a replaced
+                                        // table go with it.
+                                        if (type.Equals("view", StringComparison.InvariantCultureIgnoreCase))
+                                        {
+                                            copyingStatements.AppendFormat("DROP VIEW IF EXISTS copy_to.\"{0}\";", tbl_name.Replace("\"", "\"\""));
+                                            copyingStatements.AppendLine();
+                                        }
                                         copyingStatements.Append(QualifyName(sql));
                                         copyingStatements.Append(';');
                                         copyingStatements.AppendLine();
-
-                                        // SELECT * relies on both tables having the same column
-                                        // order, which holds because the target was just recreated
-                                        // from the same CREATE text.
-                                        copyingStatements.AppendFormat("INSERT INTO copy_to.\"{0}\" SELECT * FROM \"{0}\";",
-                                           quotedName);
-                                        copyingStatements.AppendLine();
-                                }
-                                else
-                                {
-                                    // Indexes, views and triggers are recreated from their SQL
-                                    // only.
-                                    copyingStatements.Append(QualifyName(sql));
-                                    copyingStatements.Append(';');
-                                    copyingStatements.AppendLine();
+                                    }
                                 }
                             }
                         }

@@ -56,6 +56,7 @@ namespace SqliteDbMigration
         private EventHandler<TaskCompletedEventArgs> taskCompleted;
         private EventHandler<TaskErrorEventArgs> taskError;
         private EventHandler<TaskStatusChangedEventArgs> taskStatusChanged;
+        private readonly ManualResetEvent finished = new ManualResetEvent(false);
 
         #endregion
 
@@ -118,7 +119,8 @@ namespace SqliteDbMigration
         {
             // Each call starts a new foreground thread, which keeps the process alive until
             // Perform returns. Calling Start twice runs Perform twice at the same time.
-            Thread taskThread = new Thread(Perform);
+            this.finished.Reset();
+            Thread taskThread = new Thread(() => { Perform(); this.finished.Set(); });
             taskThread.Start();
         }
 
@@ -126,10 +128,9 @@ namespace SqliteDbMigration
 
         public void WaitForCompletion()
         {
-            // Blocks until TaskCompleted is raised after this subscription is made.
-            AutoResetEvent waitHandle = new AutoResetEvent(false);
-            this.TaskCompleted += (object s, TaskCompletedEventArgs a) => { waitHandle.Set(); };
-            waitHandle.WaitOne();
+            // Blocks until the Perform run by Start returns, whether it completed or failed, and
+            // returns at once if it already has.
+            this.finished.WaitOne();
         }
 
         #endregion

@@ -71,6 +71,14 @@ namespace SqliteDbMigration.Tests
             Assert.NotEqual(WaitHandle.WaitTimeout, WaitHandle.WaitAny(handles, TimeSpan.FromSeconds(60)));
         }
 
+        /// <summary>
+        /// Calls WaitForCompletion on another thread, so that a wait that never ends fails the test.
+        /// </summary>
+        private static bool WaitsForCompletion(DbTask task)
+        {
+            return System.Threading.Tasks.Task.Run(task.WaitForCompletion).Wait(TimeSpan.FromSeconds(10));
+        }
+
         [Fact]
         public void MergeCopiesEverySourceIntoANewTarget()
         {
@@ -84,7 +92,8 @@ namespace SqliteDbMigration.Tests
                 "CREATE TABLE log (msg TEXT); CREATE TABLE audit (n INTEGER);" +
                 "CREATE TRIGGER log_audit AFTER INSERT ON log BEGIN INSERT INTO audit VALUES (1); END;" +
                 "INSERT INTO log VALUES ('x');" +
-                "CREATE TABLE shared (v TEXT); INSERT INTO shared VALUES ('second 1'), ('second 2');");
+                "CREATE TABLE shared (v TEXT); INSERT INTO shared VALUES ('second 1'), ('second 2');" +
+                "CREATE VIEW names AS SELECT msg AS name FROM log;");
             string target = Path.Combine(dir, "merged.db");
 
             Run run = new Run(new DbMergeTask(new[] { first, Path.Combine(dir, "missing.db"), second }, target));
@@ -94,7 +103,7 @@ namespace SqliteDbMigration.Tests
             Assert.Equal(new[] { 25.0, 50.0, 75.0, 100.0 }, run.Progress);
             Assert.Equal("audit,log,log_audit,names,people,people_name,shared",
                 Query(target, "SELECT name FROM sqlite_master ORDER BY name"));
-            Assert.Equal("ann,bob", Query(target, "SELECT name FROM names ORDER BY name"));
+            Assert.Equal("x", Query(target, "SELECT name FROM names"));
             Assert.Equal("second 1,second 2", Query(target, "SELECT v FROM shared ORDER BY v"));
             Assert.Equal("2", Query(target, "INSERT INTO log VALUES ('y'); SELECT count(*) FROM audit"));
         }
@@ -106,16 +115,20 @@ namespace SqliteDbMigration.Tests
             string script = Path.Combine(dir, "update.sql");
             File.WriteAllText(script, "UPDATE t SET n = n * 10;\nINSERT INTO t VALUES (5);\nDELETE FROM t WHERE n = 10;\n");
 
-            Run run = new Run(new DbUpdateTask(db, script));
+            DbUpdateTask task = new DbUpdateTask(db, script);
+            Run run = new Run(task);
             Wait(run.Completed, run.Failed);
             Assert.Empty(run.Errors);
             Assert.Equal("5,20", Query(db, "SELECT n FROM t ORDER BY n"));
+            Assert.True(WaitsForCompletion(task));
 
             File.WriteAllText(script, "INSERT INTO missing VALUES (1);");
-            run = new Run(new DbUpdateTask(db, script));
+            task = new DbUpdateTask(db, script);
+            run = new Run(task);
             Wait(run.Completed, run.Failed);
             Assert.IsType<SQLiteException>(Assert.Single(run.Errors));
             Assert.False(run.Completed.IsSet);
+            Assert.True(WaitsForCompletion(task));
         }
 
         [Fact]

@@ -36,14 +36,9 @@ namespace SqliteDbMigration.Pages
                 // The target is deleted first because DbMergeTask rejects a mergeTo path that
                 // already exists.
                 System.IO.File.Delete(mergeTo);
-                try
-                {
-                    task = new SqliteDbMigration.DbMergeTask(exist.ToList<string>(), mergeTo);
-                }
-                catch (ArgumentException except)
-                {
-                    ShowError(except.Message);
-                }
+                // A rejected input throws on to MainWindow, which shows the message and undoes the
+                // switch to this page.
+                task = new SqliteDbMigration.DbMergeTask(exist.ToList<string>(), mergeTo);
                 break;
             case MigrationMode.DoQuery:
                 string database = ((paths.stack.Children[0] as StackPanel).Children[0] as TextBox).Text.Trim();

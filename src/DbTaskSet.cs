@@ -102,9 +102,7 @@ namespace SqliteDbMigration
             this.Databases = existing;
             this.MergeTo = mergeTo;
 
-            // The Cast is needed because a List of DbCopyTask cannot be assigned to a List of
-            // DbTask.
-            this.Tasks = Databases.Select((string db) => new DbCopyTask(db, MergeTo)).Cast<DbTask>().ToList<DbTask>();
+            this.Tasks = Databases.Select((string db) => new DbCopyTask(db, MergeTo)).ToList<DbTask>();
         }
         #endregion
     }

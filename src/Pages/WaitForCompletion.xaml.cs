@@ -27,18 +27,18 @@ namespace SqliteDbMigration.Pages
             switch (paths.Mode)
             {
             case MigrationMode.MergeDatabases:
-                List<string> exist = new List<string>();
+                List<string> databases = new List<string>();
                 // Reads rows 1 to Count-2 as sources and leaves the last row for the target. Each
                 // row may hold several paths separated by ';', and empty entries are dropped.
                 for (int i = 1, j = paths.stack.Children.Count - 1; i < j; ++i)
-                    exist.AddRange(((paths.stack.Children[i] as StackPanel).Children[0] as TextBox).Text.Trim().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+                    databases.AddRange(((paths.stack.Children[i] as StackPanel).Children[0] as TextBox).Text.Trim().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                 string mergeTo = ((paths.stack.Children[paths.stack.Children.Count - 1] as StackPanel).Children[0] as TextBox).Text.Trim();
                 // The target is deleted first because DbMergeTask rejects a mergeTo path that
                 // already exists.
                 System.IO.File.Delete(mergeTo);
                 // A rejected input throws on to MainWindow, which shows the message and undoes the
                 // switch to this page.
-                task = new SqliteDbMigration.DbMergeTask(exist.ToList<string>(), mergeTo);
+                task = new DbMergeTask(databases, mergeTo);
                 break;
             case MigrationMode.DoQuery:
                 string database = ((paths.stack.Children[0] as StackPanel).Children[0] as TextBox).Text.Trim();

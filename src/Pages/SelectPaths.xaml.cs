@@ -56,8 +56,7 @@ namespace SqliteDbMigration.Pages {
 			};
 
 			// The lambda captures this row's text box, so each button fills only its own row.
-			RoutedEventHandler click = (sender, args) => ShowFileDialog(saveDialog, multiselect, fileFilter, title, tb);
-			button.Click += new RoutedEventHandler(click);
+			button.Click += (sender, args) => ShowFileDialog(saveDialog, multiselect, fileFilter, title, tb);
 
 			wrappingStack.Children.Add(tb);
 			wrappingStack.Children.Add(button);
@@ -79,8 +78,7 @@ namespace SqliteDbMigration.Pages {
 
 			// Index 1 puts the new row just below the plus button at index 0, so the target row
 			// added last stays at the bottom.
-			RoutedEventHandler click = (sender, args) => stack.Children.Insert(1, GetPanel(false, true, SqliteDatabasesFilter, "Select database files to merge."));
-			button.Click += new RoutedEventHandler(click);
+			button.Click += (sender, args) => stack.Children.Insert(1, GetPanel(false, true, SqliteDatabasesFilter, "Select database files to merge."));
 
 			stack.Children.Add(button);
 		}
@@ -96,14 +94,12 @@ namespace SqliteDbMigration.Pages {
 			dialog.Title = title;
 			dialog.Filter = filter;
 
-			CancelEventHandler okClick = (o, args) => {
+			dialog.FileOk += (o, args) => {
 				if (!args.Cancel) {
 					// Several picked files are stored as one semicolon-separated string.
 					storeTo.Text = string.Join(";", ((FileDialog)o).FileNames);
 				}
 			};
-
-			dialog.FileOk += new CancelEventHandler(okClick);
 			// The return value is not read; the text box changes only through FileOk.
 			dialog.ShowDialog();
 		}

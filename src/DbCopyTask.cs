@@ -75,11 +75,11 @@ namespace SqliteDbMigration
 
                                 if (!tbl_name.StartsWith("sqlite_")) // Skip sqlite internal tables
                                 {
+                                    // Double quotes are doubled so the name stays a valid
+                                    // quoted identifier.
+                                    string quotedName = tbl_name.Replace("\"", "\"\"");
                                     if (type.Equals("table", StringComparison.InvariantCultureIgnoreCase)) // Tables are not just create but also copy from old
                                     {
-                                            // Double quotes are doubled so the name stays a valid
-                                            // quoted identifier.
-                                            string quotedName = tbl_name.Replace("\"", "\"\"");
                                             // A table already in the target with the same name is
                                             // replaced, not appended to. Across a merge, the last
                                             // source holding that name wins.
@@ -104,7 +104,7 @@ namespace SqliteDbMigration
                                         // table go with it.
                                         if (type.Equals("view", StringComparison.InvariantCultureIgnoreCase))
                                         {
-                                            copyingStatements.AppendFormat("DROP VIEW IF EXISTS copy_to.\"{0}\";", tbl_name.Replace("\"", "\"\""));
+                                            copyingStatements.AppendFormat("DROP VIEW IF EXISTS copy_to.\"{0}\";", quotedName);
                                             copyingStatements.AppendLine();
                                         }
                                         copyingStatements.Append(QualifyName(sql));
